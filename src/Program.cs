@@ -10,7 +10,6 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         ApplicationConfiguration.Initialize();
 
         // The flag may appear anywhere in the arguments and in any letter case; when it is found,
@@ -101,9 +100,9 @@ internal sealed class SetupForm : Form
 
         try
         {
-            // ProcessPath is this setup executable, so the window takes setup's own icon; any
+            // ExecutablePath is this setup executable, so the window takes setup's own icon; any
             // failure just leaves the default icon.
-            var mythrilExe = Environment.ProcessPath;
+            var mythrilExe = Application.ExecutablePath;
             if (!string.IsNullOrEmpty(mythrilExe) && File.Exists(mythrilExe))
             {
                 Icon = System.Drawing.Icon.ExtractAssociatedIcon(mythrilExe);
@@ -279,10 +278,10 @@ internal sealed class SetupForm : Form
 
             // Skips the copy when setup is already running as MythrilUninstall.exe in this folder,
             // because copying a file onto itself throws.
-            if (!string.IsNullOrEmpty(Environment.ProcessPath) && File.Exists(Environment.ProcessPath) &&
-                !Path.GetFullPath(Environment.ProcessPath).Equals(Path.GetFullPath(uninstallerCopy), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(Application.ExecutablePath) && File.Exists(Application.ExecutablePath) &&
+                !Path.GetFullPath(Application.ExecutablePath).Equals(Path.GetFullPath(uninstallerCopy), StringComparison.OrdinalIgnoreCase))
             {
-                File.Copy(Environment.ProcessPath, uninstallerCopy, overwrite: true);
+                File.Copy(Application.ExecutablePath, uninstallerCopy, overwrite: true);
             }
 
             _progress.Value = 55;
