@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.ExceptionServices;
 using Xunit;
 
@@ -10,11 +11,25 @@ namespace MythrilInstaller.Tests;
 /// </summary>
 internal static class Ui
 {
+    // Every run shares one STA thread: under Mono an await in a message loop resumes on the first
+    // thread that ran one, so RunInstallAsync would never resume on a second thread.
+    private static readonly BlockingCollection<Action> Jobs = StartThread();
+
+    private static BlockingCollection<Action> StartThread()
+    {
+        var jobs = new BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return jobs;
+    }
+
     public static void Run(string[] args, params Func<bool>[] steps)
     {
         Exception? failure = null;
         var done = 0;
-        var thread = new Thread(() =>
+        var finished = new ManualResetEventSlim();
+        Jobs.Add(() =>
         {
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
@@ -31,10 +46,14 @@ internal static class Ui
             timer.Start();
             try { typeof(SetupForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
             catch (Exception ex) { failure ??= ex; }
+            finished.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(30)), $"still waiting at step {done + 1}");
+        if (!finished.Wait(TimeSpan.FromSeconds(20)))
+        {
+            // Closing the windows frees the shared thread for the tests that follow.
+            failure ??= new TimeoutException($"still waiting at step {done + 1}");
+            finished.Wait(TimeSpan.FromSeconds(10));
+        }
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         Assert.Equal(steps.Length, done);
     }
