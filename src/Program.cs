@@ -44,10 +44,12 @@ internal static class Program
             var installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Mythril");
             var shortcutStart = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Mythril.lnk");
             var shortcutDesktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Mythril.lnk");
+            // A folder picked in setup is only known from the uninstall entry, so it is read before
+            // the entry is deleted below.
+            var chosenDir = Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\MythrilBrowser", "InstallLocation", null) as string;
 
             if (File.Exists(shortcutStart)) File.Delete(shortcutStart);
             if (File.Exists(shortcutDesktop)) File.Delete(shortcutDesktop);
-            if (Directory.Exists(installDir)) Directory.Delete(installDir, recursive: true);
 
             // Every key is deleted with throwOnMissingSubKey false, because the install options
             // may have left any of them uncreated. These names must stay in step with the
@@ -62,6 +64,18 @@ internal static class Program
             // delete.
             using var regApps = Registry.CurrentUser.OpenSubKey(@"Software\RegisteredApplications", writable: true);
             regApps?.DeleteValue("Mythril", throwOnMissingValue: false);
+
+            // The folders go last: the uninstaller copy started from the uninstall list runs from
+            // the install folder and can block its delete, which must not skip the registry cleanup.
+            if (Directory.Exists(installDir)) Directory.Delete(installDir, recursive: true);
+            // A picked folder may hold files of its own, so only the two files setup writes there
+            // are removed, and the folder once it is empty.
+            if (Directory.Exists(chosenDir))
+            {
+                File.Delete(Path.Combine(chosenDir, "Mythril.exe"));
+                File.Delete(Path.Combine(chosenDir, "MythrilUninstall.exe"));
+                if (!Directory.EnumerateFileSystemEntries(chosenDir).Any()) Directory.Delete(chosenDir);
+            }
 
             MessageBox.Show("Mythril başarıyla kaldırıldı.", "Mythril", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

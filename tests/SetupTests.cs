@@ -40,7 +40,7 @@ public sealed class SetupTests : IDisposable
 
     public void Dispose()
     {
-        Ui.Run(new[] { "--uninstall" }, () => Ui.Answer("Mythril Kaldırma", DialogResult.Yes), () => Ui.Answer("Mythril", DialogResult.OK));
+        Uninstall();
         Environment.CurrentDirectory = _cwd;
         Directory.Delete(_temp, recursive: true);
     }
@@ -162,6 +162,19 @@ public sealed class SetupTests : IDisposable
         Assert.All(Keys, key => Assert.Null(Registry.CurrentUser.OpenSubKey(key)));
         Assert.Null(Value(@"Software\RegisteredApplications", "Mythril"));
     }
+
+    [Fact]
+    public void UninstallRemovesTheFilesSetupWroteInAPickedFolderAndKeepsTheRest()
+    {
+        var notes = Path.Combine(Directory.CreateDirectory(AppDir).FullName, "notes.txt");
+        File.WriteAllText(notes, "");
+        Install(AppDir, new[] { false, false, false, false, false }, Succeeded);
+        Uninstall();
+        Assert.Equal(new[] { notes }, Directory.GetFileSystemEntries(AppDir));
+    }
+
+    private static void Uninstall() =>
+        Ui.Run(new[] { "--uninstall" }, () => Ui.Answer("Mythril Kaldırma", DialogResult.Yes), () => Ui.Answer("Mythril", DialogResult.OK));
 
     /// <summary>Ticks the five options as given, starts Kur and answers the box titled reply.</summary>
     private static void Install(string? dir, bool[] ticks, string reply)
