@@ -116,10 +116,10 @@ internal sealed class SetupForm : Form
         {
             // ExecutablePath is this setup executable, so the window takes setup's own icon; any
             // failure just leaves the default icon.
-            var mythrilExe = Application.ExecutablePath;
-            if (!string.IsNullOrEmpty(mythrilExe) && File.Exists(mythrilExe))
+            var setupExe = Application.ExecutablePath;
+            if (!string.IsNullOrEmpty(setupExe) && File.Exists(setupExe))
             {
-                Icon = System.Drawing.Icon.ExtractAssociatedIcon(mythrilExe);
+                Icon = System.Drawing.Icon.ExtractAssociatedIcon(setupExe);
             }
         }
         catch { }
