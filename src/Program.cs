@@ -364,9 +364,9 @@ internal sealed class SetupForm : Form
     /// </summary>
     private static void RegisterMythrilthem(string exe)
     {
-        using (var classKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.mythrilthem"))
+        using (var extensionKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.mythrilthem"))
         {
-            classKey.SetValue("", "Mythril.ThemeFile");
+            extensionKey.SetValue("", "Mythril.ThemeFile");
         }
         using (var iconKey = Registry.CurrentUser.CreateSubKey(@"Software\Classes\Mythril.ThemeFile\DefaultIcon"))
         {
@@ -400,9 +400,9 @@ internal sealed class SetupForm : Form
             cmdKey.SetValue("", $"\"{exe}\" \"%1\"");
         }
 
-        using (var capKey = Registry.CurrentUser.CreateSubKey(@"Software\Clients\StartMenuInternet\Mythril"))
+        using (var clientKey = Registry.CurrentUser.CreateSubKey(@"Software\Clients\StartMenuInternet\Mythril"))
         {
-            capKey.SetValue("", "Mythril");
+            clientKey.SetValue("", "Mythril");
         }
         using (var capDetails = Registry.CurrentUser.CreateSubKey(@"Software\Clients\StartMenuInternet\Mythril\Capabilities"))
         {
